@@ -194,7 +194,7 @@ internal sealed class NativeRelay
 
     private JObject Exchange(JObject result)
     {
-        var request = (HttpWebRequest)WebRequest.Create("https://quavozo.app/agent/relay");
+        var request = (HttpWebRequest)WebRequest.Create(AlriRio.Portal + "/agent/relay");
         request.ServicePoint.ConnectionLimit = Math.Max(8, request.ServicePoint.ConnectionLimit);
         request.Method = "POST";
         request.ContentType = "application/json";
@@ -251,7 +251,7 @@ internal sealed class NativeRelay
 
 public sealed class AlriRio : IModApi
 {
-    internal const string Portal = "https://quavozo.app";
+    internal static readonly string Portal = Environment.GetEnvironmentVariable("QUAVOZO_PORTAL") ?? "https://quavozo.app";
     private readonly NativeRelay native = new NativeRelay();
     private readonly object gate = new object();
     private Thread worker;

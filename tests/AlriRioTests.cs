@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -9,9 +11,16 @@ using Xunit;
 public class AlriRioTests
 {
     private static readonly StringWriter log = new StringWriter();
+    private static readonly Portal portal;
 
     static AlriRioTests()
     {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        portal = new Portal("http://127.0.0.1:" + port + "/");
+        Environment.SetEnvironmentVariable("QUAVOZO_PORTAL", "http://127.0.0.1:" + port);
         Console.SetOut(TextWriter.Synchronized(log));
         GameManager.IsDedicatedServer = true;
         GamePrefs.Set(EnumGamePrefs.ServerName, "Test server");
@@ -30,6 +39,15 @@ public class AlriRioTests
         GameIO.SaveGameDir = save ?? Directory.CreateTempSubdirectory().FullName;
         ModEvents.GameStartDone.Invoke();
         return Path.Combine(GameIO.SaveGameDir, "Quavozo");
+    }
+
+    private static bool IsSync(JsonObject body) { return (string)body["path"] == "/agent/sync"; }
+
+    private static JsonObject Await(Func<JsonObject, bool> match)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until;)
+            if (portal.Received.TryTake(out var body, 1000) && match(body)) return body;
+        throw new TimeoutException("The portal received nothing that matches");
     }
 
     [Fact]
@@ -59,5 +77,40 @@ public class AlriRioTests
         Restart(GameIO.SaveGameDir);
         Assert.Contains("Identity unavailable: InvalidDataException", log.ToString());
         Assert.Equal(started, Regex.Matches(log.ToString(), "Owner code file").Count);
+    }
+
+    [Fact]
+    public void SyncCarriesTheStatusAndReturnsConsoleResults()
+    {
+        Restart();
+        Await(body => IsSync(body) && (string)body["reported"] == "Test server" && (int)body["players"] == 2 && (int)body["capacity"] == 8);
+        portal.Queue("lp");
+        string result = (string)Await(body => IsSync(body) && body["done"] != null)["done"]["result"];
+        Assert.Equal("Alice\nBob\nTotal of 2 in the game", result);
+    }
+
+    [Fact]
+    public void RelayAnswersAllowedPathsFromTheGameApiAndRefusesOthers()
+    {
+        Restart();
+        Await(body => IsSync(body) && (bool)body["nativeReady"]);
+        portal.Queue("/api/getstats");
+        var reply = Await(body => body["reply"] != null)["reply"];
+        Assert.Equal(200, (int)reply["status"]);
+        Assert.Equal(2, (int)JsonNode.Parse(Convert.FromBase64String((string)reply["data"]))["players"]);
+        portal.Queue("/api/getstats/../../x");
+        Assert.Equal(502, (int)Await(body => body["reply"] != null)["reply"]["status"]);
+    }
+
+    [Fact]
+    public void ShutdownStopsTheSync()
+    {
+        Restart();
+        Await(IsSync);
+        ModEvents.GameShutdown.Invoke();
+        Thread.Sleep(1000);
+        while (portal.Received.TryTake(out _)) { }
+        Thread.Sleep(5000);
+        Assert.DoesNotContain(portal.Received, IsSync);
     }
 }
