@@ -208,7 +208,10 @@ internal sealed class NativeRelay
         request.ContentLength = bytes.Length;
         using (var stream = request.GetRequestStream())
             stream.Write(bytes, 0, bytes.Length);
-        using (var response = request.GetResponse())
+        WebResponse response;
+        try { response = request.GetResponse(); }
+        catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); throw; }
+        using (response)
         using (var reader = new StreamReader(response.GetResponseStream()))
             return JObject.Parse(reader.ReadToEnd());
     }
@@ -375,7 +378,10 @@ public sealed class AlriRio : IModApi
                 request.ContentLength = bytes.Length;
                 using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
                 JObject response;
-                using (var output = request.GetResponse())
+                WebResponse output;
+                try { output = request.GetResponse(); }
+                catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); throw; }
+                using (output)
                 using (var reader = new StreamReader(output.GetResponseStream()))
                     response = JObject.Parse(reader.ReadToEnd());
                 lock (gate)

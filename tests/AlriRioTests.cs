@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -100,6 +102,27 @@ public class AlriRioTests
         Assert.Equal(2, (int)JsonNode.Parse(Convert.FromBase64String((string)reply["data"]))["players"]);
         portal.Queue("/api/getstats/../../x");
         Assert.Equal(502, (int)Await(body => body["reply"] != null)["reply"]["status"]);
+
+        // A portal that answers the sync and the relay with an error status for two sync rounds: each such answer
+        // must be closed, or its connection stays held.
+        string address = Environment.GetEnvironmentVariable("QUAVOZO_PORTAL");
+        var refusing = new HttpListener();
+        refusing.Prefixes.Add(address + "/agent/");
+        refusing.Start();
+        new Thread(() =>
+        {
+            try { while (true) { var context = refusing.GetContext(); context.Response.StatusCode = 401; context.Response.OutputStream.Write("{}"u8); context.Response.Close(); } }
+            catch (Exception) { }
+        }) { IsBackground = true }.Start();
+        portal.Queue("/api/getstats");
+        portal.Queue("/api/getstats");
+        Thread.Sleep(17000);
+        int held = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+            .Count(c => c.RemoteEndPoint.Port == new Uri(address).Port && c.State == TcpState.Established);
+        refusing.Close();
+        Assert.InRange(held, 0, 4);
+        Assert.Equal(200, (int)Await(body => body["reply"] != null)["reply"]["status"]);
+        Assert.Equal(200, (int)Await(body => body["reply"] != null)["reply"]["status"]);
     }
 
     [Fact]
