@@ -355,7 +355,7 @@ public sealed class AlriRio : IModApi
 
     private void Loop()
     {
-        bool reported_failure = false;
+        bool reportedFailure = false;
         while (running)
         {
             bool waiting;
@@ -390,15 +390,15 @@ public sealed class AlriRio : IModApi
                     var job = response["job"] as JObject;
                     if (job != null) { pendingId = (string)job["id"]; pendingCommand = (string)job["command"]; awaitingResult = true; }
                 }
-                if (reported_failure) Log.Out("[QUAVOZO] Portal connection restored.");
-                reported_failure = false;
+                if (reportedFailure) Log.Out("[QUAVOZO] Portal connection restored.");
+                reportedFailure = false;
             }
             catch (Exception ex)
             {
-                if (!reported_failure) Log.Warning("[QUAVOZO] Portal unavailable: " + ex.GetType().Name);
-                reported_failure = true;
+                if (!reportedFailure) Log.Warning("[QUAVOZO] Portal unavailable: " + ex.GetType().Name);
+                reportedFailure = true;
             }
-            Thread.Sleep(reported_failure ? 12000 : 4000);
+            Thread.Sleep(reportedFailure ? 12000 : 4000);
         }
     }
 }
