@@ -261,7 +261,7 @@ public sealed class AlriRio : IModApi
     private volatile bool running;
     private bool awaitingResult;
     private string secret;
-    private string reported;
+    private string serverName;
     private string pendingId, pendingCommand, completedId, completedText;
     private int players, capacity;
     private DateTime nextSample;
@@ -312,7 +312,7 @@ public sealed class AlriRio : IModApi
                 else if (File.ReadAllText(codeFile).Trim() != code)
                     throw new InvalidDataException("Owner code does not match identity");
             }
-            reported = GamePrefs.GetString(EnumGamePrefs.ServerName);
+            serverName = GamePrefs.GetString(EnumGamePrefs.ServerName);
             capacity = GamePrefs.GetInt(EnumGamePrefs.ServerMaxPlayerCount);
             running = true;
             worker = new Thread(Loop) { IsBackground = true, Name = "Quavozo server link" };
@@ -363,7 +363,7 @@ public sealed class AlriRio : IModApi
             if (waiting) { Thread.Sleep(300); continue; }
             try
             {
-                var body = new JObject { { "reported", reported }, { "players", Interlocked.CompareExchange(ref players, 0, 0) }, { "capacity", capacity }, { "nativeReady", native.Ready } };
+                var body = new JObject { { "reported", serverName }, { "players", Interlocked.CompareExchange(ref players, 0, 0) }, { "capacity", capacity }, { "nativeReady", native.Ready } };
                 string done;
                 lock (gate)
                 {
